@@ -1,0 +1,127 @@
+using System;
+using ElnoZa.SpecialOffer.ExcelEngine;
+using System.Configuration;
+using System.IO;
+
+namespace ElnoZa.SpecialOffer.Console
+{
+	class Program
+	{
+		/// <summary>
+		/// The main entry point for the application.
+		/// </summary>
+		[STAThread]
+		static void Main(string[] args)
+		{
+			RunSchedul(args);
+		}
+
+		static void RunSchedul(string[] args)
+		{
+			try
+			{
+				string method = "TP";
+				string branch = "";
+				string date = "";
+				string action = "";
+				string filePath = "";
+				// Each switch takes the value from the next argument, so a flag given as the last
+				// argument throws an index error, which the catch below prints as its message.
+				for(int i=0;i<args.Length;i++)
+				{
+					switch(args[i].ToUpper())
+					{
+						case "/METHOD":
+							method = args[i+1].ToUpper();
+							break;
+						case "/BRANCH":
+							branch = args[i+1].ToUpper();
+							break;
+						case "/DATE":
+							date = args[i+1].ToUpper();
+							break;
+						case "/ACTION":
+							action = args[i+1].ToUpper();
+							break;
+						case "/FILEPATH":
+							// The path is upper-cased like every other value; this is harmless
+							// only because Windows paths are case-insensitive.
+							filePath =  args[i+1].ToUpper();
+							break;
+					}
+				}
+				// Only "TP" does anything; any other method is silently ignored.
+				switch(method)
+				{
+					case "TP"://gen/input template
+						GenAllAPReport("PLAN",branch,date,action,filePath);
+						break;
+				}
+			}
+			catch(Exception exp)
+			{
+				// All failures end here and only the message is printed; the process still exits
+				// normally.
+				System.Console.Write(exp.Message);
+			}
+		}
+
+		private static void GenAllAPReport(string templateType,string branchID,string sDate,string action,string filePath)
+		{
+			string returnValue = "";
+			if(filePath == "")
+				filePath = GetTempatePath();
+			DateTime date = DateTime.Today;
+			// DateTime.Parse uses the current culture, so "01/02/2024" can mean January or
+			// February.
+			if(sDate != "")
+				date = DateTime.Parse(sDate);
+			// Any non-empty action, whatever its text, means import instead of generate.
+			if(action == "")
+			{
+				System.Console.WriteLine("Start to generate template");
+				ExcelWrapper excelApplication = new ExcelWrapper();
+				excelApplication.CallGenerateTemplate(templateType,branchID,filePath,date);
+				returnValue = excelApplication.ReturnValue;
+				System.Console.WriteLine("Generate template successfully");
+			}
+			else
+			{
+				if(File.Exists(filePath))
+				{
+					System.Console.WriteLine("Start to import template");
+					ExcelWrapper excelApplication = new ExcelWrapper();
+					excelApplication.CallImportTemplate(templateType,branchID,filePath,date);
+					returnValue = excelApplication.ReturnValue;
+					System.Console.WriteLine("Import template successfully");
+				}
+				else
+				{
+					System.Console.WriteLine("The specified file does not exists");
+				}
+			}
+		}
+
+
+		private static string GetTempatePath()
+		{
+			// A missing TemplateConfigPath key throws here rather than falling back to the temp
+			// folder.
+			string templatePath = System.Configuration.ConfigurationSettings.AppSettings["TemplateConfigPath"].ToString().Trim();
+			if(templatePath == "")
+			{
+				templatePath = "C:\\Windows\\Temp\\";
+			}
+			else
+			{
+				if(!templatePath.EndsWith("\\"))
+				{
+					templatePath = templatePath + "\\";
+				}
+				if(!Directory.Exists(templatePath))Directory.CreateDirectory(templatePath);
+			}
+			return templatePath;
+		}
+
+	}
+}
