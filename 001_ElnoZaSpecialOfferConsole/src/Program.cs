@@ -44,9 +44,8 @@ namespace ElnoZa.SpecialOffer.Console
 							action = args[i+1].ToUpper();
 							break;
 						case "/FILEPATH":
-							// The path is upper-cased like every other value; this is harmless
-							// only because Windows paths are case-insensitive.
-							filePath =  args[i+1].ToUpper();
+							// The path keeps its case, as file names are case-sensitive here.
+							filePath =  args[i+1];
 							break;
 					}
 				}
@@ -84,6 +83,7 @@ namespace ElnoZa.SpecialOffer.Console
 				excelApplication.CallGenerateTemplate(templateType,branchID,filePath,date);
 				returnValue = excelApplication.ReturnValue;
 				System.Console.WriteLine("Generate template successfully");
+				System.Console.WriteLine(returnValue);
 			}
 			else
 			{
@@ -94,6 +94,7 @@ namespace ElnoZa.SpecialOffer.Console
 					excelApplication.CallImportTemplate(templateType,branchID,filePath,date);
 					returnValue = excelApplication.ReturnValue;
 					System.Console.WriteLine("Import template successfully");
+					System.Console.WriteLine(returnValue);
 				}
 				else
 				{

@@ -347,10 +347,9 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
             Microsoft.Office.Interop.Excel.Application objExcel = null;
             Microsoft.Office.Interop.Excel.Workbook objWorkbook = null;
 
-            // The temp name comes from the lower-cased path, so it only differs from the original
-            // when the path contains ".xls"; otherwise the finally block deletes a file with the
-            // same name as the uploaded one, lower-cased.
-            string tempFileName = _filePath.ToLower().Replace(".xls","_Temp.xls");
+            // The copy sits beside the upload, with _Temp before the extension, so it is never the
+            // upload itself.
+            string tempFileName = Path.ChangeExtension(_filePath, null) + "_Temp" + Path.GetExtension(_filePath);
             
             DateTime beginDate;
             DateTime endDate;
@@ -550,7 +549,12 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
                     row = row + 1;
                     string productContory = ws.get_Range("B" + row.ToString(), Missing.Value).Text.ToString();
                    
-                    SqlHelper.ExecuteNonQuery(connnectionString, CommandType.Text, "insert into ");
+                    SqlHelper.ExecuteNonQuery(connnectionString, CommandType.Text, "insert into specialOffer (Description, DiscountPct, Type, Category, StartDate, EndDate, MinQty, MaxQty, Status) values (@Description, @DiscountPct, @Type, @Category, @StartDate, @EndDate, @MinQty, @MaxQty, @Status)",
+                        new SqlParameter("@Description", actName), new SqlParameter("@DiscountPct", GetNumber(maxQuantityDiscount)),
+                        new SqlParameter("@Type", promotionType), new SqlParameter("@Category", productCategory),
+                        new SqlParameter("@StartDate", begDate), new SqlParameter("@EndDate", finDate),
+                        new SqlParameter("@MinQty", GetNumber(minQuantity)), new SqlParameter("@MaxQty", GetNumber(maxQuantity)),
+                        new SqlParameter("@Status", actStatusID));
                 }
                 // Advances past the current row whether or not it began a block; the row counters
                 // inside the block already moved past its fields.
