@@ -59,9 +59,9 @@ namespace ElnoZa.SpecialOffer.Console
 			}
 			catch(Exception exp)
 			{
-				// All failures end here and only the message is printed; the process still exits
-				// normally.
+				// All failures end here; the message is printed and the process exits with code 1.
 				System.Console.Write(exp.Message);
+				Environment.ExitCode = 1;
 			}
 		}
 

@@ -119,8 +119,9 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
                 objWorkbook.SaveCopyAs(tempFileName);
                 objWorkbook.Close(false, Missing.Value, Missing.Value);
                 // The template is copied and then closed, so the source file is never changed; all
-                // edits go to the temporary copy.
+                // edits go to the temporary copy, which a new Excel opens once this one has quit.
                 objExcel.Quit();
+                objExcel = new Microsoft.Office.Interop.Excel.ApplicationClass();
 
                 objWorkbook = objExcel.Workbooks.Open(tempFileName, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value,
                     Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);

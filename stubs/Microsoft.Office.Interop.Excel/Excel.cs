@@ -28,10 +28,21 @@ namespace Microsoft.Office.Interop.Excel
 
     public class Application
     {
-        public Workbooks Workbooks { get; } = new Workbooks();
+        readonly Workbooks workbooks = new Workbooks();
+        bool quit;
+
+        // As with Excel, an application that has quit can't be used again.
+        public Workbooks Workbooks
+        {
+            get
+            {
+                if (quit) throw new InvalidOperationException("The Excel application has quit.");
+                return workbooks;
+            }
+        }
 
         // A workbook is read whole on Open, so nothing stays open to end here.
-        public void Quit() { }
+        public void Quit() { quit = true; }
     }
 
     public class ApplicationClass : Application { }
