@@ -41,7 +41,8 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        // A workbook is read whole on Open, so nothing stays open to end here.
+        // A workbook is read whole on Open, so nothing stays open to end; Quit only marks the
+        // application as ended.
         public void Quit() { quit = true; }
     }
 
