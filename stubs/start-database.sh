@@ -15,6 +15,6 @@ if [ -z "$(su postgres -c "psql -tAc \"SELECT 1 FROM pg_roles WHERE rolname = '$
 fi
 if [ -z "$(psql -d postgres -tAc "SELECT 1 FROM pg_database WHERE datname = 'ElnoZa2000'")" ]; then
   createdb ElnoZa2000
-  psql -q -v ON_ERROR_STOP=1 -d ElnoZa2000 -f "$top/002_ElnoZaSpecialOfferExcelEngine/schema.sql" \
+  psql -q -v ON_ERROR_STOP=1 -d ElnoZa2000 -f "$top/src/ElnoZa.SpecialOffer.ExcelEngine/schema.sql" \
     -c "CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, PROCEDURE = textcat);"
 fi
