@@ -13,10 +13,10 @@ namespace ElnoZa.SpecialOffer.Console
 		[STAThread]
 		static void Main(string[] args)
 		{
-			RunSchedul(args);
+			RunSchedule(args);
 		}
 
-		static void RunSchedul(string[] args)
+		static void RunSchedule(string[] args)
 		{
 			try
 			{
@@ -69,7 +69,7 @@ namespace ElnoZa.SpecialOffer.Console
 		{
 			string returnValue = "";
 			if(filePath == "")
-				filePath = GetTempatePath();
+				filePath = GetTemplatePath();
 			DateTime date = DateTime.Today;
 			// DateTime.Parse uses the current culture, so "01/02/2024" can mean January or
 			// February.
@@ -104,7 +104,7 @@ namespace ElnoZa.SpecialOffer.Console
 		}
 
 
-		private static string GetTempatePath()
+		private static string GetTemplatePath()
 		{
 			// A missing TemplateConfigPath key throws here rather than falling back to the temp
 			// folder.

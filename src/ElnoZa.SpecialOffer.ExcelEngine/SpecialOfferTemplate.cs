@@ -27,13 +27,13 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
         const string PlanPaymentStartName = "Planned Expense *";
         const string PlanPaymentTotalName = "Sum";
 
-        const string connnectionString = "Integrated Security=SSPI;Initial Catalog=ElnoZa2000;Data Source=(local)";
+        const string connectionString = "Integrated Security=SSPI;Initial Catalog=ElnoZa2000;Data Source=(local)";
         string _filePath;
         string _templatetype;
         ThreadCallback _callback;
         DateTime _date;
         string _branchID;
-        string _operaterID; 
+        string _operatorID; 
         static readonly DateTime march1st1900 = new DateTime(1900, 3, 1);
         static readonly DateTime december31st1899 = new DateTime(1899, 12, 31);
         static readonly TimeSpan after1stMarchAdjustment = new TimeSpan(1, 0, 0, 0);
@@ -65,7 +65,7 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
             _date = DateTime.Parse(templateDate.Year + "-" + templateDate.Month + "-1");
             _callback = callback;
             _branchID = branchID;
-            _operaterID = userID;
+            _operatorID = userID;
         }
 
         #region Create Template
@@ -78,7 +78,7 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
             if (_branchID == "")
             {
                 string sqlbranch = "SELECT * FROM SalesTerritory";
-                DataSet dsbranch = SqlHelper.ExecuteDataset(connnectionString, CommandType.Text, sqlbranch);
+                DataSet dsbranch = SqlHelper.ExecuteDataset(connectionString, CommandType.Text, sqlbranch);
                 foreach (DataRow dr in dsbranch.Tables[0].Rows)
                 {
                     Msg = GenerateTemplate(dr["Name"].ToString());
@@ -96,8 +96,7 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
             Microsoft.Office.Interop.Excel.Workbook objWorkbook = null;
             DateTime dateBegin = _date;
             DateTime dateEnd = _date.AddMonths(1);
-            string path = GetConfigPath();
-            string templatetpath = path;
+            string templatePath = GetConfigPath();
 
             // Output names follow Special_Offer_<branch>_<yyyyMM>, for example
             // Special_Offer_North_200609_Template.xls for September 2006.
@@ -105,12 +104,12 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
             string fileName; 
             try
             {
-                templatetpath = templatetpath + "\\Template.xls";
+                templatePath = templatePath + "\\Template.xls";
                 fileName = tempFileName + "_Template.xls";
                 tempFileName = tempFileName + "_Template_Temp.xls";
                 //open excel
                 objExcel = new Microsoft.Office.Interop.Excel.ApplicationClass();
-                objWorkbook = objExcel.Workbooks.Open(templatetpath, Missing.Value, Missing.Value,Missing.Value,Missing.Value,Missing.Value,Missing.Value,
+                objWorkbook = objExcel.Workbooks.Open(templatePath, Missing.Value, Missing.Value,Missing.Value,Missing.Value,Missing.Value,Missing.Value,
                     Missing.Value,Missing.Value,Missing.Value,Missing.Value,Missing.Value,Missing.Value,Missing.Value,Missing.Value); 
 
                 // Protection has to come off before the copy, so the working copy can be edited
@@ -276,7 +275,7 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
             string strdate = yearmonth.Substring(0, 4) + "-" + yearmonth.Substring(4) + "-01";
 
             string strsql = "SELECT employeeId, FirstName + ' ' + middleName + ' ' + LastName as EName FROM Employee WHERE Title='Sales Representative'"; 
-            DataSet ds = SqlHelper.ExecuteDataset(connnectionString, CommandType.Text, strsql);
+            DataSet ds = SqlHelper.ExecuteDataset(connectionString, CommandType.Text, strsql);
             // Data starts at row 2 of each column; the named range spans row 2 to the last row
             // written.
             int i = 2;
@@ -294,7 +293,7 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
 
         private void LoadPromotionType(Microsoft.Office.Interop.Excel.Workbook wb, Microsoft.Office.Interop.Excel.Worksheet ws)
         {
-            DataSet ds = SqlHelper.ExecuteDataset(connnectionString, CommandType.Text, "select distinct Type FROM specialOffer");
+            DataSet ds = SqlHelper.ExecuteDataset(connectionString, CommandType.Text, "select distinct Type FROM specialOffer");
             //for promotion type
             int i = 2;
             foreach (DataRow dw in ds.Tables[0].Rows)
@@ -327,7 +326,7 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
         {
             //Load data for product category
             string strsql = "SELECT ProductCategoryID, Name FROM ProductCategory";
-            DataSet ds = SqlHelper.ExecuteDataset(connnectionString, CommandType.Text, strsql);
+            DataSet ds = SqlHelper.ExecuteDataset(connectionString, CommandType.Text, strsql);
             int i = 2;
             // No named range is added here, so categories can be looked up but are not offered as
             // a dropdown list.
@@ -360,7 +359,7 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
             string yearmonth;
             string templatetype; 
             
-            int i = 0;
+            int iChecked = 0;
 
             try
             {
@@ -375,12 +374,12 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
                 Microsoft.Office.Interop.Excel.Worksheet ws;
                 // Read Data Source Sheet
                 ws = (Microsoft.Office.Interop.Excel.Worksheet)objWorkbook.Worksheets[DataSourceSheet];
-                ReadDataSource(ws, out branchID, out yearmonth,out beginDate, out endDate,out i,out templatetype);
+                ReadDataSource(ws, out branchID, out yearmonth,out beginDate, out endDate,out iChecked,out templatetype);
 
                 // A1 on the DataSource sheet is written as 0 when the template is generated, so
                 // only a workbook whose A1 has been set to 1 passes; a blank or non-numeric A1
                 // reads as 0 and is rejected.
-                if (i != 1)
+                if (iChecked != 1)
                 {
                     Msg = "Please verify the data before upload to the server！";
                     throw new Exception(Msg);
@@ -430,7 +429,7 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
             }
         }
 
-        private void ReadActivitySheet(Microsoft.Office.Interop.Excel.Worksheet ws, string planID, string type)
+        private void ReadActivitySheet(Microsoft.Office.Interop.Excel.Worksheet ws, string branchID, string type)
         {
             string startDateTitle = "";
             string promotionTypeTitle = "";
@@ -531,10 +530,10 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
                     string promotionType = ws.get_Range("B" + row.ToString(), Missing.Value).Text.ToString();
                     // The promotion type text is mapped back to its dictionary ID; if no row
                     // matches, ExecuteScalar returns null and ToString throws.
-                    string promotionTypeID = SqlHelper.ExecuteScalar(connnectionString,CommandType.Text,"SELECT dictID from dictionary where dictType = 'PromotionType' AND dictValue=@dictValue", new SqlParameter("@dictValue", promotionType)).ToString();
+                    string promotionTypeID = SqlHelper.ExecuteScalar(connectionString,CommandType.Text,"SELECT dictID from dictionary where dictType = 'PromotionType' AND dictValue=@dictValue", new SqlParameter("@dictValue", promotionType)).ToString();
                     
                     string actStatus = ws.get_Range("E" + row.ToString(), Missing.Value).Text.ToString();
-                    string actStatusText = SqlHelper.ExecuteScalar(connnectionString, CommandType.Text, "SELECT dictID from dictionary where dictType = 'ActionStatus' AND dictValue=@dictValue", new SqlParameter("@dictValue", actStatus)).ToString(); 
+                    string actStatusText = SqlHelper.ExecuteScalar(connectionString, CommandType.Text, "SELECT dictID from dictionary where dictType = 'ActionStatus' AND dictValue=@dictValue", new SqlParameter("@dictValue", actStatus)).ToString(); 
                     // The status ID must fit in a short; a missing dictionary entry or a
                     // non-numeric ID throws here.
                     short actStatusID = Convert.ToInt16(actStatusText);
@@ -542,15 +541,15 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
                     row = row + 1;
 
                     string maxQuantity = ws.get_Range("B" + row.ToString(), Missing.Value).Text.ToString();
-                    string maxQuantityDiscount = ws.get_Range("E" + row.ToString(), Missing. Value).Text.ToString();
+                    string maxQuantityDiscount = ws.get_Range("E" + row.ToString(), Missing.Value).Text.ToString();
 
                     row = row + 1;
                     string minQuantity = ws.get_Range("B" + row.ToString(), Missing.Value).Text.ToString();
 
                     row = row + 1;
-                    string productContory = ws.get_Range("B" + row.ToString(), Missing.Value).Text.ToString();
+                    string productCountry = ws.get_Range("B" + row.ToString(), Missing.Value).Text.ToString();
                    
-                    SqlHelper.ExecuteNonQuery(connnectionString, CommandType.Text, "insert into specialOffer (Description, DiscountPct, Type, Category, StartDate, EndDate, MinQty, MaxQty, Status) values (@Description, @DiscountPct, @Type, @Category, @StartDate, @EndDate, @MinQty, @MaxQty, @Status)",
+                    SqlHelper.ExecuteNonQuery(connectionString, CommandType.Text, "insert into specialOffer (Description, DiscountPct, Type, Category, StartDate, EndDate, MinQty, MaxQty, Status) values (@Description, @DiscountPct, @Type, @Category, @StartDate, @EndDate, @MinQty, @MaxQty, @Status)",
                         new SqlParameter("@Description", actName), new SqlParameter("@DiscountPct", GetNumber(maxQuantityDiscount)),
                         new SqlParameter("@Type", promotionType), new SqlParameter("@Category", productCategory),
                         new SqlParameter("@StartDate", begDate), new SqlParameter("@EndDate", finDate),
@@ -567,7 +566,7 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
         {
             try{
                 string strsql="MainBranch = @branchID and PlanDate=@planDate";
-                DataSet ds = SqlHelper.ExecuteDataset(connnectionString, CommandType.Text, strsql, new SqlParameter("@branchID", branchID), new SqlParameter("@planDate", planDate));
+                DataSet ds = SqlHelper.ExecuteDataset(connectionString, CommandType.Text, strsql, new SqlParameter("@branchID", branchID), new SqlParameter("@planDate", planDate));
 
                 return true;
             }
