@@ -108,7 +108,7 @@ namespace ElnoZa.SpecialOffer.Console
 		{
 			// A missing TemplateConfigPath key throws here rather than falling back to the temp
 			// folder.
-			string templatePath = System.Configuration.ConfigurationSettings.AppSettings["TemplateConfigPath"].ToString().Trim();
+			string templatePath = System.Configuration.ConfigurationSettings.AppSettings["TemplateConfigPath"].Trim();
 			if(templatePath == "")
 			{
 				templatePath = "C:\\Windows\\Temp\\";

@@ -72,7 +72,6 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
 
         public void GenerateTemplate()
         {
-            string Msg="OK";
             // An empty branch ID means one workbook per row in SalesTerritory; only the message of
             // the last branch is kept.
             if (_branchID == "")
@@ -81,12 +80,12 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
                 DataSet dsbranch = SqlHelper.ExecuteDataset(connectionString, CommandType.Text, sqlbranch);
                 foreach (DataRow dr in dsbranch.Tables[0].Rows)
                 {
-                    Msg = GenerateTemplate(dr["Name"].ToString());
+                    GenerateTemplate(dr["Name"].ToString());
                 }
             }
             else
             { 
-                Msg=GenerateTemplate(_branchID);
+                GenerateTemplate(_branchID);
             }
         }
         public string GenerateTemplate(string  branchID)
@@ -194,11 +193,9 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
                 {
                     objWorkbook.Close(false, Missing.Value, Missing.Value);
                 }
+                if (objExcel != null)
                 {
-                    if (objExcel != null)
-                    {
-                        objExcel.Quit();
-                    }
+                    objExcel.Quit();
                 }
                 // The temporary copy is deleted even when generation fails, so only the finished
                 // workbook is left in the output folder.
@@ -412,11 +409,9 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
                 {
                     objWorkbook.Close(false, Missing.Value, Missing.Value);
                 }
+                if (objExcel != null)
                 {
-                    if (objExcel != null)
-                    {
-                        objExcel.Quit();
-                    }
+                    objExcel.Quit();
                 }
                 // Runs after Excel has quit, so the temporary copy is no longer held open when it
                 // is deleted.
@@ -807,9 +802,9 @@ namespace ElnoZa.SpecialOffer.ExcelEngine
 
         private string GetConfigPath()
         {
-            // An empty setting falls back to the Windows temp folder; a missing key makes ToString
+            // An empty setting falls back to the Windows temp folder; a missing key makes Trim
             // throw.
-            string store = ConfigurationSettings.AppSettings["TemplateConfigPath"].ToString().Trim(); //工作目录
+            string store = ConfigurationSettings.AppSettings["TemplateConfigPath"].Trim(); //工作目录
             if (store == "")
             {            
                 store = "C:\\Windows\\Temp\\";
