@@ -53,7 +53,7 @@ namespace ElnoZa.SpecialOffer.Console
 				switch(method)
 				{
 					case "TP"://gen/input template
-						GenAllAPReport("PLAN",branch,date,action,filePath);
+						GenerateOrImportTemplate("PLAN",branch,date,action,filePath);
 						break;
 				}
 			}
@@ -65,7 +65,7 @@ namespace ElnoZa.SpecialOffer.Console
 			}
 		}
 
-		private static void GenAllAPReport(string templateType,string branchID,string sDate,string action,string filePath)
+		private static void GenerateOrImportTemplate(string templateType,string branchID,string sDate,string action,string filePath)
 		{
 			string returnValue = "";
 			if(filePath == "")
